@@ -16,7 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ConfigurationService = Turbine_Cutter.Services.ConfigurationService;
+using ConfigurationService = Services.ConfigurationService;
 
 
 namespace Turbine_Cutter
