@@ -183,15 +183,15 @@ namespace Turbine_Cutter
             PinLoginField.KeyDown += new KeyEventHandler(OnLoginDownHandler);
             LoginButton.Click += new RoutedEventHandler(LoginButton_Click);
             LogoutButton.Click += new RoutedEventHandler(LogoutButton_Click);
+            BatchIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
+            OrderIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
+            JobIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
+            JobLoadButton.Click += new RoutedEventHandler(JobLoadButton_Click);
             PinLoginField.Focus();
         }
 
         private void AttachLoadEvents()
         {
-            BatchIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
-            OrderIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
-            JobIdField.KeyDown += new KeyEventHandler(OnJobEnterHandler);
-            JobLoadButton.Click += new RoutedEventHandler(JobLoadButton_Click);
             JobIdField.Focus();
         }
 
