@@ -5,6 +5,10 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Services;
+using Xunit;
+
+// A JobLoader test points apiEndpoint elsewhere for a moment, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Turbine_Cutter.Tests
 {

@@ -1,4 +1,11 @@
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Turbine_Cutter.Tests
@@ -33,6 +40,37 @@ namespace Turbine_Cutter.Tests
 			Assert.Equal("ready", batch.workflow_state);
 			Assert.Equal(3, batch.jobs_count);
 			Assert.Null(loader.GetCurrentBatch(7, "999"));
+		}
+	
+		[Fact]
+		public void GetCurrentBatchGivesNullWhenTheServerAnswersNull()
+		{
+			var server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			var reply = Task.Run(() =>
+			{
+				using (var client = server.AcceptTcpClient())
+				using (var reader = new StreamReader(client.GetStream()))
+				using (var writer = new StreamWriter(client.GetStream()))
+				{
+					while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+					writer.Write("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 4\r\nConnection: close\r\n\r\nnull");
+				}
+			});
+			var settings = ConfigurationManager.AppSettings;
+			var endpoint = settings["apiEndpoint"];
+			typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+			settings["apiEndpoint"] = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/";
+			try
+			{
+				Assert.Null(loader.GetCurrentBatch(7));
+				reply.Wait();
+			}
+			finally
+			{
+				settings["apiEndpoint"] = endpoint;
+				server.Stop();
+			}
 		}
 	}
 }

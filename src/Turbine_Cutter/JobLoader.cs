@@ -41,7 +41,7 @@ namespace Turbine_Cutter
 			}
 		}
         /// <summary>
-        /// Without a batch_id the server picks the current batch. Any non-200 reply returns null.
+        /// Without a batch_id the server picks the current batch. Any non-200 reply, and a null or empty body, returns null.
         /// </summary>
         public Batch GetCurrentBatch(int employee_id, string batch_id = null)
         {
@@ -61,7 +61,7 @@ namespace Turbine_Cutter
 				log.DebugFormat("Received JSON response from API: {0}", response.Content);
 				var batch = JsonConvert.DeserializeObject<Batch>(response.Content);
 
-				log.DebugFormat("Batch data response deserialized for batch id: {0}", batch.id);
+				log.DebugFormat("Batch data response deserialized for batch id: {0}", batch?.id);
 				return batch;
 			}
 			else

@@ -108,7 +108,8 @@ namespace Turbine_Cutter
         // the timer hits the Interval it calls "ResetJob".
         private void SetTimer()
         {
-            // Create a timer with the configured interval.
+            // Create a timer with the configured interval, in place of the previous one.
+            jobTimer?.Dispose();
             jobTimer = new System.Timers.Timer(int.Parse(ConfigurationService.JobTimeInterval));
             // Hook up the Elapsed event for the timer. 
             jobTimer.Elapsed += ResetJob;
@@ -375,7 +376,7 @@ namespace Turbine_Cutter
         }
 
         // these methods are to prepare a job, get gangsheet, and download start printing
-        private void InitBatchDataRequest(string id="")
+        private async void InitBatchDataRequest(string id="")
         {
             var clean_id = CleanId(id);
             log.DebugFormat($"Starting batch request for id: " + clean_id);
@@ -390,8 +391,7 @@ namespace Turbine_Cutter
                 DisableJobEntry();
                 loader.GetCurrentBatch(OperatorId, clean_id);
                 GangQueue = loader.FetchGangChunk($"cut_batches/{clean_id}/layout", OperatorId);
-                ProcessGangQueue();
-                CompleteJobLoad();
+                if (await ProcessGangQueue()) CompleteJobLoad();
             }
             else
             {
@@ -401,8 +401,7 @@ namespace Turbine_Cutter
                 {
                     Dispatcher.Invoke(new Action(() => DisplayStatusMessage("Batch found. Loading batch data.")));
                     GangQueue = loader.FetchGangChunk($"cut_batches/{batch.id}/layout", OperatorId);
-                    ProcessGangQueue();
-                    CompleteJobLoad();
+                    if (await ProcessGangQueue()) CompleteJobLoad();
                 }
                 else
                 {
@@ -412,7 +411,7 @@ namespace Turbine_Cutter
             }
         }
 
-        private void InitJobDataRequest(string id)
+        private async void InitJobDataRequest(string id)
         {
             var clean_id = CleanId(id);
             log.DebugFormat($"Starting job request for id: " + clean_id);
@@ -420,16 +419,16 @@ namespace Turbine_Cutter
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"ID clean is {clean_id}.")));
 
             var loader = new JobLoader();
+            GangQueue = null;
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
                 log.DebugFormat($"Job ID was not null, loading job data.");
                 GangQueue = loader.FetchGangChunk($"cut_jobs/{clean_id}/layout", OperatorId);
             }
-            ProcessGangQueue();
-            CompleteJobLoad();
+            if (await ProcessGangQueue()) CompleteJobLoad();
         }
 
-        private void InitOrderDataRequest(string id)
+        private async void InitOrderDataRequest(string id)
         {
             var clean_id = CleanId(id);
             log.DebugFormat($"Starting order request for id: " + clean_id);
@@ -437,30 +436,38 @@ namespace Turbine_Cutter
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"ID clean is {clean_id}.")));
 
             var loader = new JobLoader();
+            GangQueue = null;
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
                 log.DebugFormat($"Order ID was not null, loading order data.");
                 GangQueue = loader.FetchGangChunk($"cut_orders/{clean_id}/layout", OperatorId);
             }
-            ProcessGangQueue();
-            CompleteJobLoad();
+            if (await ProcessGangQueue()) CompleteJobLoad();
         }
 
-        private async void ProcessGangQueue()
+        // Returns whether every gang sheet of the queue was downloaded; a later load may replace GangQueue meanwhile.
+        private async Task<bool> ProcessGangQueue()
         {
-            if (GangQueue != null)
+            var queue = GangQueue;
+            if (queue != null)
             {
-                foreach (var gang in GangQueue)
+                foreach (var gang in queue)
                 {
                     var fullHotFolderPath = $"{ConfigurationService.PrinterHotFolderPath}\\{gang.filename}";
                     log.DebugFormat($"Download Path: " + fullHotFolderPath + ", URL: " + gang.url);
-                    await DownloadFileToHotFolder(fullHotFolderPath, gang.url, GangQueue.Count);
+                    if (await DownloadFileToHotFolder(fullHotFolderPath, gang.url, queue.Count) == null)
+                    {
+                        CurrentJobFailed($"Could not download {gang.filename}. Please load the job again.");
+                        return false;
+                    }
                 }
+                return true;
             }
             else
             {
                 CurrentJobFailed("No gangsheet found to cut.");
                 Dispatcher.Invoke(new Action(() => DisplayStatusMessage("No gangsheet found to cut.")));
+                return false;
             }
         }
 
@@ -481,8 +488,8 @@ namespace Turbine_Cutter
                     }
                     catch (WebException webEx)
                     {
-                        log.DebugFormat("Could not download file: {0}", webEx);
-                        return LocalDestination;
+                        log.ErrorFormat("Could not download file: {0}", webEx);
+                        return null;
                     }
                     finally
                     {
