@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -22,6 +24,14 @@ namespace Turbine_Cutter.Tests
 		internal static void UseProgramConfig()
 		{
 			AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", AppContext.BaseDirectory + "Turbine_Cutter.config");
+		}
+
+		/// <summary>AppSettings, made writable so that a test can change a setting.</summary>
+		internal static NameValueCollection WritableAppSettings()
+		{
+			var settings = ConfigurationManager.AppSettings;
+			typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+			return settings;
 		}
 
 		public ApiServerFixture()

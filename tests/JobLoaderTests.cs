@@ -1,10 +1,7 @@
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -41,9 +38,9 @@ namespace Turbine_Cutter.Tests
 			Assert.Equal(3, batch.jobs_count);
 			Assert.Null(loader.GetCurrentBatch(7, "999"));
 		}
-	
+
 		[Fact]
-		public void GetCurrentBatchGivesNullWhenTheServerAnswersNull()
+		public async Task GetCurrentBatchGivesNullWhenTheServerAnswersNull()
 		{
 			var server = new TcpListener(IPAddress.Loopback, 0);
 			server.Start();
@@ -57,14 +54,13 @@ namespace Turbine_Cutter.Tests
 					writer.Write("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 4\r\nConnection: close\r\n\r\nnull");
 				}
 			});
-			var settings = ConfigurationManager.AppSettings;
+			var settings = ApiServerFixture.WritableAppSettings();
 			var endpoint = settings["apiEndpoint"];
-			typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
 			settings["apiEndpoint"] = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/";
 			try
 			{
 				Assert.Null(loader.GetCurrentBatch(7));
-				reply.Wait();
+				await reply;
 			}
 			finally
 			{

@@ -1,6 +1,3 @@
-using System.Collections.Specialized;
-using System.Configuration;
-using System.Reflection;
 using Models;
 using Services;
 using Xunit;
@@ -30,8 +27,7 @@ namespace Turbine_Cutter.Tests
 		[Fact]
 		public void ConfigurationServiceFlagsAreTrueForTrueInAnyCase()
 		{
-			var settings = ConfigurationManager.AppSettings;
-			typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+			var settings = ApiServerFixture.WritableAppSettings();
 			settings["devMode"] = "TRUE";
 
 			Assert.True(ConfigurationService.DevMode);
