@@ -42,7 +42,7 @@ namespace Turbine_Cutter
         public MainWindow()
         {
             InitializeComponent();
-            Title = string.Format($"Turbine Cut - Wasatch v{getRunningVersion()}");
+            Title = $"Turbine Cut - Wasatch v{getRunningVersion()}";
             ThreadPool.QueueUserWorkItem(StartApp);
         }
 
@@ -474,7 +474,7 @@ namespace Turbine_Cutter
         private Task<string> DownloadFileToHotFolder(string LocalDestination, string FileUrl, int FileCount)
         {
             return Task.Run(() => {
-                Dispatcher.Invoke(new Action(() => DisplayStatusMessage(String.Format($"Downloading {FileCount} file(s): {FileUrl}"))));
+                Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Downloading {FileCount} file(s): {FileUrl}")));
 
                 string fileNameWithoutExt = HttpUtility.UrlDecode(Path.GetFileNameWithoutExtension(FileUrl));
                 log.DebugFormat("File without extension from url is: {0}", fileNameWithoutExt);
@@ -494,7 +494,7 @@ namespace Turbine_Cutter
                     finally
                     {
                         wc?.Dispose();
-                        Dispatcher.Invoke(new Action(() => DisplayStatusMessage(String.Format($"Download finished for {FileCount} file(s)"))));
+                        Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Download finished for {FileCount} file(s)")));
                     }
                 }
             });
