@@ -118,7 +118,7 @@ namespace Turbine_Cutter
 
         private void ResetJob(Object source, ElapsedEventArgs e)
         {
-            log.DebugFormat($"Timer to reset elapsed.");
+            log.Debug("Timer to reset elapsed.");
             CurrentJobFailed("Timer for job load failed and a new job can now be scanned.");
         }
 
@@ -342,7 +342,7 @@ namespace Turbine_Cutter
             }
             else
             {
-                log.DebugFormat($"File to delete no longer exists: {file_path}");
+                log.Debug($"File to delete no longer exists: {file_path}");
             }
         }
 
@@ -379,7 +379,7 @@ namespace Turbine_Cutter
         private async void InitBatchDataRequest(string id="")
         {
             var clean_id = CleanId(id);
-            log.DebugFormat($"Starting batch request for id: " + clean_id);
+            log.Debug("Starting batch request for id: " + clean_id);
 
             ClearDirectory(ConfigurationService.PrinterHotFolderPath);
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Batch ID clean is {clean_id}.")));
@@ -387,7 +387,7 @@ namespace Turbine_Cutter
             var loader = new JobLoader();
             if (!string.IsNullOrWhiteSpace(clean_id))
             {
-                log.DebugFormat($"Batch id is not null and job ready.");
+                log.Debug("Batch id is not null and job ready.");
                 DisableJobEntry();
                 loader.GetCurrentBatch(OperatorId, clean_id);
                 GangQueue = loader.FetchGangChunk($"cut_batches/{clean_id}/layout", OperatorId);
@@ -414,7 +414,7 @@ namespace Turbine_Cutter
         private async void InitJobDataRequest(string id)
         {
             var clean_id = CleanId(id);
-            log.DebugFormat($"Starting job request for id: " + clean_id);
+            log.Debug("Starting job request for id: " + clean_id);
 
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"ID clean is {clean_id}.")));
 
@@ -422,7 +422,7 @@ namespace Turbine_Cutter
             GangQueue = null;
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
-                log.DebugFormat($"Job ID was not null, loading job data.");
+                log.Debug("Job ID was not null, loading job data.");
                 GangQueue = loader.FetchGangChunk($"cut_jobs/{clean_id}/layout", OperatorId);
             }
             if (await ProcessGangQueue()) CompleteJobLoad();
@@ -431,7 +431,7 @@ namespace Turbine_Cutter
         private async void InitOrderDataRequest(string id)
         {
             var clean_id = CleanId(id);
-            log.DebugFormat($"Starting order request for id: " + clean_id);
+            log.Debug("Starting order request for id: " + clean_id);
 
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"ID clean is {clean_id}.")));
 
@@ -439,7 +439,7 @@ namespace Turbine_Cutter
             GangQueue = null;
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
-                log.DebugFormat($"Order ID was not null, loading order data.");
+                log.Debug("Order ID was not null, loading order data.");
                 GangQueue = loader.FetchGangChunk($"cut_orders/{clean_id}/layout", OperatorId);
             }
             if (await ProcessGangQueue()) CompleteJobLoad();
@@ -454,7 +454,7 @@ namespace Turbine_Cutter
                 foreach (var gang in queue)
                 {
                     var fullHotFolderPath = $"{ConfigurationService.PrinterHotFolderPath}\\{gang.filename}";
-                    log.DebugFormat($"Download Path: " + fullHotFolderPath + ", URL: " + gang.url);
+                    log.Debug("Download Path: " + fullHotFolderPath + ", URL: " + gang.url);
                     if (await DownloadFileToHotFolder(fullHotFolderPath, gang.url, queue.Count) == null)
                     {
                         CurrentJobFailed($"Could not download {gang.filename}. Please load the job again.");
