@@ -260,7 +260,7 @@ namespace Turbine_Cutter
         {
             LoginDisplay.Visibility = System.Windows.Visibility.Hidden;
             OperatorDisplay.Visibility = System.Windows.Visibility.Visible;
-            if (ConfigurationService.BatchMode == true)
+            if (ConfigurationService.BatchMode)
             {
                 JobCountDisplay.Visibility = System.Windows.Visibility.Visible;
             }
@@ -420,7 +420,7 @@ namespace Turbine_Cutter
 
             var loader = new JobLoader();
             GangQueue = null;
-            if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
+            if (!string.IsNullOrWhiteSpace(clean_id) && JobReady)
             {
                 log.Debug("Job ID was not null, loading job data.");
                 GangQueue = loader.FetchGangChunk($"cut_jobs/{clean_id}/layout", OperatorId);
@@ -437,7 +437,7 @@ namespace Turbine_Cutter
 
             var loader = new JobLoader();
             GangQueue = null;
-            if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
+            if (!string.IsNullOrWhiteSpace(clean_id) && JobReady)
             {
                 log.Debug("Order ID was not null, loading order data.");
                 GangQueue = loader.FetchGangChunk($"cut_orders/{clean_id}/layout", OperatorId);
