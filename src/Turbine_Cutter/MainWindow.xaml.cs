@@ -493,7 +493,6 @@ namespace Turbine_Cutter
                     }
                     finally
                     {
-                        wc?.Dispose();
                         Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Download finished for {FileCount} file(s)")));
                     }
                 }
