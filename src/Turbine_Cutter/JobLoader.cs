@@ -19,13 +19,13 @@ namespace Turbine_Cutter
 		{
 			// A null url becomes empty, so the request targets the endpoint root.
 			url = url ?? "";
-            var _client = new RestClient(ConfigurationService.ApiEndpoint);
+            var client = new RestClient(ConfigurationService.ApiEndpoint);
 			var request = new RestRequest(url, Method.GET);
 			log.DebugFormat("Making API request for job data: {0}{1}", ConfigurationService.ApiEndpoint, url);
 			request.AddHeader("Authorization", String.Format("Token token={0}", ConfigurationService.MachineToken));
 			// For a GET request, RestSharp sends this parameter in the query string.
 			request.AddParameter("employee_id", employee_id);
-            var response = _client.Execute(request);
+            var response = client.Execute(request);
 			// Only exactly 200 counts as success. Other 2xx codes, error codes and transport
 			// failures (status 0) all return null.
 			if (ReturnNumericStatusCode(response.StatusCode) == 200)
@@ -50,12 +50,12 @@ namespace Turbine_Cutter
             {
                 url = "cut_batches/" + batch_id + "/batch_by_id";
             }
-			var _client = new RestClient(ConfigurationService.ApiEndpoint);
+			var client = new RestClient(ConfigurationService.ApiEndpoint);
 			var request = new RestRequest(url, Method.GET);
 			log.DebugFormat("Making API request for job data: {0}{1}", ConfigurationService.ApiEndpoint, url);
 			request.AddHeader("Authorization", String.Format("Token token={0}", ConfigurationService.MachineToken));
 			request.AddParameter("employee_id", employee_id);
-            var response = _client.Execute(request);
+            var response = client.Execute(request);
 			if (ReturnNumericStatusCode(response.StatusCode) == 200)
 			{
 				log.DebugFormat("Received JSON response from API: {0}", response.Content);
