@@ -83,7 +83,7 @@ namespace Turbine_Cutter
             Dispatcher.Invoke(new Action(() => DisplayOperatorName(OperatorName)));
             Dispatcher.Invoke(new Action(() => ShowActionButtons()));
             Dispatcher.Invoke(new Action(() => DisplayStatusMessage("Successfully logged in. Please start scanning jobs to load the print queue.")));
-            Dispatcher.Invoke(new Action(() => AttachLoadEvents()));
+            Dispatcher.Invoke(new Action(() => FocusJobIdField()));
         }
 
         private void LogoutEmployee()
@@ -191,7 +191,7 @@ namespace Turbine_Cutter
             PinLoginField.Focus();
         }
 
-        private void AttachLoadEvents()
+        private void FocusJobIdField()
         {
             JobIdField.Focus();
         }
